@@ -376,13 +376,13 @@ namespace LanviTor
         }
 
         /// <summary>
-        /// Without server state the factor is 1. Otherwise Active computes it for the current
-        /// player count, with the max players setting clamped to at least 1.
+        /// Without server state the factor is 1. Otherwise Active computes it for the player count
+        /// from the server, which the server has already capped at its max players.
         /// </summary>
         internal static float FactorFor(string itemName)
         {
             if (!_haveServerState) return 1f;
-            return Active.Factor(itemName, _activePlayers, Math.Max(1, _maxPlayers.Value));
+            return Active.Factor(itemName, _activePlayers, int.MaxValue);
         }
 
         /// <summary>
@@ -392,7 +392,7 @@ namespace LanviTor
         internal static float ChanceFor(string itemName)
         {
             if (!_haveServerState || Chances.Count == 0) return 1f;
-            return Chances.Factor(itemName, _activePlayers, Math.Max(1, _maxPlayers.Value), false);
+            return Chances.Factor(itemName, _activePlayers, int.MaxValue, false);
         }
 
         /// <summary>
@@ -489,7 +489,8 @@ namespace LanviTor
                 if (_logJoins.Value)
                     Logger.LogInfo("Join/leave reported by the server, recount: " + net.GetPeers().Count + " connection(s), " + _countedPlayers + " player(s) counted");
             }
-            int players = _countedPlayers;
+            // Capped here at the server's max players, so the clients apply the same count.
+            int players = Math.Min(_countedPlayers, Math.Max(1, _maxPlayers.Value));
             // The master switch sends an empty rules string, which both the server and the clients
             // parse through Apply.
             string rules = _enabled.Value ? _payload : "";
@@ -501,7 +502,7 @@ namespace LanviTor
             if (!_enabled.Value)
                 Logger.LogInfo("Disabled by the master switch: all multipliers at 1 for everybody");
             else if (_logChanges.Value)
-                Logger.LogInfo("Players online: " + players + " (" + Active.Count + " drop rules)"
+                Logger.LogInfo("Players online: " + _countedPlayers + " (" + Active.Count + " drop rules)"
                     + Active.Describe(players, _maxPlayers.Value)
                     + (Creatures.Count > 0 ? " | creatures: " + Creatures.Describe() : "")
                     + (!_chanceEnabled.Value ? " | drop chance rules off"

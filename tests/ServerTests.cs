@@ -69,10 +69,12 @@ public class ServerTests
         Host.Set("General", "Max players counted", 2);
         Host.Sync();
         Assert.Equal(2, Game.ScaleDrops(wood.gameObject, 1));
+        Assert.Equal(2, Host.LastSync().players);
 
         Host.Set("General", "Core players", " steam_111; BOB ,Dave");
         Host.Sync();
         Assert.Equal(2, Host.LastSync().players);
+        Host.Set("General", "Max players counted", 10);
         Host.Set("General", "Core players", "");
         Host.Sync();
         Assert.Equal(3, Host.LastSync().players);
@@ -114,6 +116,9 @@ public class ServerTests
         Assert.All(Enumerable.Range(0, 30), i => Assert.Single(drop.GenerateDropList()));
         Host.Frame(6f);
         Assert.Equal(2, ZRoutedRpc.instance.m_sent.Count);
+        Host.Set("General", "Max players counted", 1);
+        ZRoutedRpc.instance.HandleRoutedRPC(1L, "LanviTor_Sync", "Wood = 1, 1, 10", 3);
+        Assert.Equal(3, Game.ScaleDrops(wood.gameObject, 1));
         Host.End();
     }
 
