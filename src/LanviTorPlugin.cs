@@ -537,11 +537,11 @@ namespace LanviTor
                 // Connections that haven't finished joining are ignored.
                 if (peer == null || !peer.IsReady()) continue;
                 total++;
-                string net_id = peer.m_socket != null ? peer.m_socket.GetHostName() : null;
-                bool inside = IsCore(core, net_id, peer.m_playerName);
+                string socketId = peer.m_socket != null ? peer.m_socket.GetHostName() : null;
+                bool inside = IsCore(core, socketId, peer.m_playerName);
                 if (!inside) outside++;
                 if (_logJoins.Value)
-                    Log.LogInfo("  online: " + peer.m_playerName + " (" + net_id + ")" + (core.Count == 0 ? "" : inside ? " core" : " outside the core"));
+                    Log.LogInfo("  online: " + peer.m_playerName + " (" + socketId + ")" + (core.Count == 0 ? "" : inside ? " core" : " outside the core"));
             }
             _allPlayers = Math.Max(1, total);
             return core.Count == 0 ? Math.Max(1, total) : 1 + outside;
