@@ -223,11 +223,11 @@ namespace LanviTor
                 if (__result == null || __result.Count == 0 || !_haveServerState) return;
 
                 // Items the table marks m_dontScale keep the count the game rolled.
-                var keepOne = new HashSet<GameObject>();
+                var dontScale = new HashSet<GameObject>();
                 if (__instance != null && __instance.m_drops != null)
                 {
                     foreach (DropTable.DropData d in __instance.m_drops)
-                        if (d.m_dontScale && d.m_item != null) keepOne.Add(d.m_item);
+                        if (d.m_dontScale && d.m_item != null) dontScale.Add(d.m_item);
                 }
 
                 // Counts copies per prefab; null entries are skipped and never touched.
@@ -243,7 +243,7 @@ namespace LanviTor
                 foreach (KeyValuePair<GameObject, int> kv in counts)
                 {
                     string name = NameOf(kv.Key);
-                    if (keepOne.Contains(kv.Key) || IsNonScaled(DataOf(kv.Key))) continue;
+                    if (dontScale.Contains(kv.Key) || IsNonScaled(DataOf(kv.Key))) continue;
                     float factor = FactorFor(name);
                     if (Mathf.Approximately(factor, 1f)) continue;
                     // Example: 3 copies at factor 1.5 gives 4 or 5, so 1 or 2 copies are appended.
