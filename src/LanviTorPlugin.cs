@@ -69,7 +69,7 @@ namespace LanviTor
         private static ConfigEntry<string> _creatureRules;
         private static ConfigEntry<bool> _chanceEnabled;
         private static ConfigEntry<string> _chanceRules;
-        private static readonly RuleSet Active = new RuleSet();
+        private static readonly RuleSet Drops = new RuleSet();
         private static readonly RuleSet Chances = new RuleSet();
         internal static readonly CreatureRules Creatures = new CreatureRules();
         /// <summary>
@@ -376,13 +376,13 @@ namespace LanviTor
         }
 
         /// <summary>
-        /// Without server state the factor is 1. Otherwise Active computes it for the player count
+        /// Without server state the factor is 1. Otherwise Drops computes it for the player count
         /// from the server, which the server has already capped at its max players.
         /// </summary>
         internal static float FactorFor(string itemName)
         {
             if (!_haveServerState) return 1f;
-            return Active.Factor(itemName, _activePlayers, int.MaxValue);
+            return Drops.Factor(itemName, _activePlayers, int.MaxValue);
         }
 
         /// <summary>
@@ -502,8 +502,8 @@ namespace LanviTor
             if (!_enabled.Value)
                 Logger.LogInfo("Disabled by the master switch: all multipliers at 1 for everybody");
             else if (_logChanges.Value)
-                Logger.LogInfo("Players online: " + _countedPlayers + " (" + Active.Count + " drop rules)"
-                    + Active.Describe(players, _maxPlayers.Value)
+                Logger.LogInfo("Players online: " + _countedPlayers + " (" + Drops.Count + " drop rules)"
+                    + Drops.Describe(players, _maxPlayers.Value)
                     + (Creatures.Count > 0 ? " | creatures: " + Creatures.Describe() : "")
                     + (!_chanceEnabled.Value ? " | drop chance rules off"
                         : Chances.Count > 0 ? " | drop chance" + Chances.Describe(players, _maxPlayers.Value) : ""));
@@ -600,7 +600,7 @@ namespace LanviTor
                 chances = creatures.Substring(at + ChanceMarker.Length);
                 creatures = creatures.Substring(0, at);
             }
-            Active.Parse(body);
+            Drops.Parse(body);
             Creatures.Parse(creatures);
             Chances.Parse(chances);
             _activePlayers = players;
@@ -641,7 +641,7 @@ namespace LanviTor
             // The player count is held to at least 1 whatever arrives.
             Apply(rules ?? "", Math.Max(1, players));
             if (first && _logChanges.Value)
-                Log.LogInfo("Rules received from server: " + Active.Count + " rules, " + players + " players");
+                Log.LogInfo("Rules received from server: " + Drops.Count + " rules, " + players + " players");
         }
 
         private void RebuildPayload()
